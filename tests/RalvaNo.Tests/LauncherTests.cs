@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -8,7 +9,9 @@ using Xunit;
 public class LauncherTests : IDisposable
 {
     private static readonly string Base = AppContext.BaseDirectory;
-    private static readonly string Exe = Path.GetFullPath(Path.Combine(Base, "..", "..", "..", "..", "..", "001_part", "bin", new DirectoryInfo(Base).Parent.Name, "net48", "RalvaNo.exe"));
+    private static readonly string Root = Path.GetFullPath(Path.Combine(Base, "..", "..", "..", "..", ".."));
+    private static readonly string Configuration = new DirectoryInfo(Base).Parent.Name;
+    private static readonly string Exe = Path.Combine(Root, "001_part", "bin", Configuration, "net48", "RalvaNo.exe");
     private readonly string temp = Directory.CreateTempSubdirectory("ralvano-").FullName;
 
     public void Dispose() { Directory.Delete(temp, true); }
@@ -99,5 +102,18 @@ public class LauncherTests : IDisposable
         string state = Path.Combine(xdg, "Camry80Studio", "state");
         for (int i = 0; i < 300 && !Directory.Exists(state); i++) Thread.Sleep(100);
         Assert.True(Directory.Exists(state));
+    }
+
+    [Fact]
+    public void GraphiteHoldsImagesLargeEnoughForItsCrops()
+    {
+        Assembly graphite = Assembly.LoadFile(Path.Combine(Root, "002_RalvaNoGraphite", "bin", Configuration, "net48", "RalvaNo.Graphite.exe"));
+        Assert.NotNull(graphite.GetManifestResourceStream("Studio.Vehicle"));
+        // The demo header crops Int32Rect(185,155,1800,380) from Studio.Logo, and live mode crops the
+        // same placeholder, bundled as logo.png, up to y 946.
+        byte[] header = new byte[24];
+        graphite.GetManifestResourceStream("Studio.Logo").ReadExactly(header);
+        Assert.True(System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(16)) >= 1985);
+        Assert.True(System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(20)) >= 946);
     }
 }
