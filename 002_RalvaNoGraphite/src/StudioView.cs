@@ -42,12 +42,16 @@ namespace RalvaNo.Graphite {
             Loaded+=delegate{StartClock();};Unloaded+=delegate{StopClock();};KeyDown+=Keys;InitializeState();
         }
         private readonly List<Action<double>> scaling=new List<Action<double>>();
+        private readonly Dictionary<string,List<Action<double>>> rebuilt=new Dictionary<string,List<Action<double>>>();
+        private List<Action<double>> target;
         private double scale=1;
         /// <summary>
-        /// Each scaler runs once right away and is stored for every later scale change. Scalers are
-        /// never removed, so elements built many times, such as journal rows, keep adding entries.
+        /// Each scaler runs once right away and is stored for every later scale change. Parts built
+        /// many times, such as journal rows, store theirs under the part's name, and each rebuild
+        /// drops the old scalers with the old elements.
         /// </summary>
-        private void Sc(Action<double> update){scaling.Add(update);update(scale);}
+        private void Sc(Action<double> update){(target??scaling).Add(update);update(scale);}
+        private void Rebuild(string part){target=rebuilt[part]=new List<Action<double>>();}
         private void ApplyScale(double w,double h){
             // The scale is the smaller of the width and height ratios to the 1486×1058 design
             // size, clamped to 0.64–1.25. A 1200×900 area gives min(0.81, 0.85) = 0.81.
@@ -55,7 +59,7 @@ namespace RalvaNo.Graphite {
             // Changes under 0.001 are ignored, so resize events that do not change the ratio do
             // not re-run every registered scaler.
             if(Math.Abs(next-scale)<.001)return;scale=next;
-            foreach(Action<double> update in scaling)update(next);
+            foreach(Action<double> update in scaling.Concat(rebuilt.Values.SelectMany(x=>x)))update(next);
             stages.Scale=next;stages.InvalidateVisual();
             // A collapsed operations panel has a fixed pixel height and must be rescaled by hand.
             // When expanded its height is NaN and the grid sizes it.
@@ -473,7 +477,7 @@ namespace RalvaNo.Graphite {
             // follows later layout and scale changes instead of a fixed number.
             animation.Completed+=delegate{operationPanel.BeginAnimation(HeightProperty,null);operationPanel.Height=collapsed?66*scale:double.NaN;operationPanel.VerticalAlignment=collapsed?VerticalAlignment.Top:VerticalAlignment.Stretch;};
             operationPanel.BeginAnimation(HeightProperty,animation);
-            ButtonContent(collapseButton,"chevron_up",collapsed?"Развернуть":"Свернуть",15,false);
+            Rebuild("collapse");ButtonContent(collapseButton,"chevron_up",collapsed?"Развернуть":"Свернуть",15,false);target=null;
             operationDetails.BeginAnimation(OpacityProperty,new DoubleAnimation(collapsed?0:1,TimeSpan.FromMilliseconds(180)));
         }
         private void MarkNavigation(string name){
@@ -639,8 +643,8 @@ namespace RalvaNo.Graphite {
             speedText.Text=phase==Phase.Download && !paused?"8,6 МБ/с":"—";
             // The ETA is the remaining demo time for all remaining phases; for example, the
             // download phase starts at 45 s, which is 22 s of download plus 5 s of verification
-            // plus 18.2 s of installation.
-            double eta=phase==Phase.Prepare?47-phaseElapsed:phase==Phase.Download?45-phaseElapsed:phase==Phase.Verify?23-phaseElapsed:phase==Phase.Install?(selected<0?18.2:2.6)-phaseElapsed:0;
+            // plus 18.2 s of installation, or at 14.6 s (7 + 5 + 2.6) for a single module.
+            double eta=phase==Phase.Prepare?(selected<0?47:16.6)-phaseElapsed:phase==Phase.Download?(selected<0?45:14.6)-phaseElapsed:phase==Phase.Verify?(selected<0?23:7.6)-phaseElapsed:phase==Phase.Install?(selected<0?18.2:2.6)-phaseElapsed:0;
             // The ETA is at least 1 s while running, so it never shows 0 before completion.
             timeText.Text=paused?"Пауза":running?"≈ "+Math.Max(1,(int)Math.Ceiling(eta))+" сек":"—";
             if(phase==Phase.Complete)timeText.Text="Готово";
@@ -681,7 +685,9 @@ namespace RalvaNo.Graphite {
             // user's scroll position is restored after the rows are rebuilt.
             bool atEnd=journalScroll.ExtentHeight-journalScroll.VerticalOffset-journalScroll.ViewportHeight<25;
             double offset=journalScroll.VerticalOffset;
-            journalBadges.Clear();journal.Children.Clear();
+            journalBadges.Clear();journal.Children.Clear();Rebuild("journal");
+            // The report buttons of the discarded rows are unregistered with them.
+            List<Button> reports;if(liveButtons.TryGetValue("send-error",out reports))reports.Clear();
             // The home journal shows only the last 40 events; the logs page shows all events that
             // pass the filter.
             foreach(EventItem item in events.Skip(Math.Max(0,events.Count-40))){
@@ -689,6 +695,7 @@ namespace RalvaNo.Graphite {
                 journal.Children.Add(new Border{Height=1,Background=Paint.Brush("#233039")});
             }
             if(allJournal!=null){allJournal.Children.Clear();foreach(EventItem item in Filtered())allJournal.Children.Add(EventView(item,true));}
+            target=null;
             if(atEnd)journalScroll.ScrollToEnd();else journalScroll.ScrollToVerticalOffset(offset);
         }
         private void CopyJournal(){
@@ -744,7 +751,7 @@ namespace RalvaNo.Graphite {
             // Auxiliary pages are rebuilt on every visit, and the old one is removed first.
             if(auxiliaryPage!=null){workspace.Children.Remove(auxiliaryPage);auxiliaryPage=null;}
             if(name=="Установка"||name=="Логи"){RefreshEvents();return;}
-            auxiliaryPage=new Grid();Row(auxiliaryPage,62);Row(auxiliaryPage);
+            Rebuild("page");auxiliaryPage=new Grid();Row(auxiliaryPage,62);Row(auxiliaryPage);
             auxiliaryPage.Children.Add(T(name,30,null,true));
             StackPanel content=new StackPanel{VerticalAlignment=VerticalAlignment.Top};Inset(content,0,10,0,0);Put(auxiliaryPage,content,1,0);
             workspace.Children.Add(auxiliaryPage);
@@ -768,6 +775,7 @@ namespace RalvaNo.Graphite {
                 Button backupOnly=Btn("Создать резервную копию",new Action(CreateBackupDemo),false);backupOnly.HorizontalAlignment=HorizontalAlignment.Left;Inset(backupOnly,0,0,0,14);content.Children.Add(backupOnly);
                 Button restore=Btn("Восстановить из резервной копии",new Action(RestoreDemo),true);restore.HorizontalAlignment=HorizontalAlignment.Left;content.Children.Add(restore);
             }
+            target=null;
         }
         private void ExportLog(){
             SaveFileDialog dialog=new SaveFileDialog{Title=liveMode?"Сохранить журнал RALVANO":"Сохранить журнал демонстрации",FileName=(liveMode?"RALVANO-":"RALVANO-demo-")+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".log",Filter="Журнал (*.log)|*.log"};
@@ -779,7 +787,7 @@ namespace RalvaNo.Graphite {
             if(liveMode){RequestLiveAction("open-apks");return;}
             OpenFileDialog dialog=new OpenFileDialog{Title="Выберите APK для демонстрации установки",Filter="Приложения Android (*.apk)|*.apk",Multiselect=true,CheckFileExists=true};
             if(dialog.ShowDialog(OwnerWindow)!=true)return;
-            string[] paths=dialog.FileNames;
+            string[] paths=dialog.FileNames;Rebuild("overlay");
             StackPanel panel=new StackPanel();panel.Children.Add(T("Установка APK · демонстрация",25,null,true));
             TextBlock status=T("Подготовка…",18);Inset(status,0,18,0,14);panel.Children.Add(status);
             ProgressLine line=new ProgressLine();Sc(delegate(double s){line.Height=20*s;});panel.Children.Add(line);
@@ -809,7 +817,7 @@ namespace RalvaNo.Graphite {
         private void RestoreDemo(){
             if(liveMode){RequestLiveAction("restore");return;}
             if(running){Toast("Дождитесь завершения текущего процесса");return;}
-            StackPanel panel=new StackPanel();panel.Children.Add(T("Восстановление",26,null,true));
+            Rebuild("overlay");StackPanel panel=new StackPanel();panel.Children.Add(T("Восстановление",26,null,true));
             TextBlock text=T("Выберите ранее сохранённую копию. В этой сборке файл не распаковывается и команды на ГУ не выполняются.",18,Paint.Muted,false);Inset(text,0,16,0,24);panel.Children.Add(text);
             Button pick=Btn("Выбрать резервную копию",new Action(delegate{
                 OpenFileDialog dialog=new OpenFileDialog{Title="Выбор резервной копии · демо",Filter="Резервные копии (*.zip;*.json)|*.zip;*.json|Все файлы (*.*)|*.*",CheckFileExists=true};
@@ -823,7 +831,7 @@ namespace RalvaNo.Graphite {
             ShowInfo("Инструкция","Локальная демонстрация нового интерфейса RALVANO. Данные автомобиля, активация, скачивание и установка имитируются. ADB, сервер и рабочий релиз не используются.\n\nНажмите «Начать установку» для полного цикла либо выберите отдельную операцию. Во время процесса пробел приостанавливает и продолжает демонстрацию. F6 показывает кадр загрузки для сравнения с макетом.\n\nРезервная копия необязательна. «Свернуть» скрывает отдельные операции, настройки сохраняются. В «Логи» есть поиск, фильтр и сохранение .log.\n\nДля реальной установки сначала необходимы подготовленная прошивка SWX102, стабильное питание, положение P, ADB и лицензия. Эта демонстрация никаких действий подготовки или разблокировки не выполняет.");
         }
         private void ShowInfo(string title,string text){
-            StackPanel panel=new StackPanel();panel.Children.Add(T(title,26,null,true));
+            Rebuild("overlay");StackPanel panel=new StackPanel();panel.Children.Add(T(title,26,null,true));
             TextBlock body=T(text,18,Paint.Muted,false);Inset(body,0,18,0,24);panel.Children.Add(body);
             panel.Children.Add(Btn("Понятно",new Action(delegate{overlay.Visibility=Visibility.Collapsed;}),false));
             ShowOverlay(panel);
@@ -838,7 +846,7 @@ namespace RalvaNo.Graphite {
             card.MaxHeight=Math.Max(350,ActualHeight-80);
             card.HorizontalAlignment=HorizontalAlignment.Center;
             card.VerticalAlignment=VerticalAlignment.Center;
-            overlay.Children.Add(card);
+            overlay.Children.Add(card);target=null;
             overlay.Visibility=Visibility.Visible;
             card.BeginAnimation(UIElement.OpacityProperty,new DoubleAnimation(0,1,TimeSpan.FromMilliseconds(140)));
         }
@@ -1006,12 +1014,13 @@ namespace RalvaNo.Graphite {
         }
         internal void Vehicle(string vin,string model,string info,bool connected){
             // The vehicle panel's text blocks are found by their initial demo text, then tagged,
-            // so later updates still find them after the text has changed.
+            // so later updates still find them after the text has changed. Their new font sizes are
+            // scalers that run after the ones made with the panel, so a resize keeps them.
             foreach(TextBlock t in Children<TextBlock>(vehiclePanel).ToList()){
                 if(t.Text.StartsWith("VIN:"))t.Text="VIN: "+(string.IsNullOrEmpty(vin)?"—":vin);
-                else if(t.Text.StartsWith("Toyota ")||(t.Tag as string)=="vehicle-model"){t.Tag="vehicle-model";t.Text=string.IsNullOrEmpty(model)?"Автомобиль не определён":model;t.FontSize=(string.IsNullOrEmpty(model)?18:23)*scale;t.TextWrapping=TextWrapping.NoWrap;t.TextTrimming=TextTrimming.CharacterEllipsis;}
+                else if(t.Text.StartsWith("Toyota ")||(t.Tag as string)=="vehicle-model"){t.Tag="vehicle-model";t.Text=string.IsNullOrEmpty(model)?"Автомобиль не определён":model;Rebuild("vehicle-model");Sc(delegate(double s){t.FontSize=(string.IsNullOrEmpty(model)?18:23)*s;});target=null;t.TextWrapping=TextWrapping.NoWrap;t.TextTrimming=TextTrimming.CharacterEllipsis;}
                 else if(t.Text=="Определён по ADB"||(t.Tag as string)=="vehicle-info"){t.Tag="vehicle-info";t.Text=connected?"Определён по ADB":"Подключите ГУ по USB";}
-                else if(t.Text=="Подключен"||(t.Tag as string)=="vehicle-connected"){t.Tag="vehicle-connected";t.Text=connected?"Подключен":"Нет подключения";t.TextWrapping=TextWrapping.NoWrap;t.TextTrimming=TextTrimming.CharacterEllipsis;t.FontSize=16*scale;}
+                else if(t.Text=="Подключен"||(t.Tag as string)=="vehicle-connected"){t.Tag="vehicle-connected";t.Text=connected?"Подключен":"Нет подключения";t.TextWrapping=TextWrapping.NoWrap;t.TextTrimming=TextTrimming.CharacterEllipsis;Rebuild("vehicle-connected");Sc(delegate(double s){t.FontSize=16*s;});target=null;}
             }
             foreach(Ellipse e in Children<Ellipse>(vehiclePanel))e.Fill=connected?Paint.Green:Paint.Muted;
             vehiclePanel.ToolTip=info;
@@ -1041,7 +1050,7 @@ namespace RalvaNo.Graphite {
             // Old service-tile buttons are unregistered before the page is rebuilt, so EnableLive
             // does not keep updating buttons no longer shown.
             foreach(List<Button> buttons in liveButtons.Values)buttons.RemoveAll(b=>b.Tag as string=="service-tile");
-            auxiliaryPage=new Grid();Row(auxiliaryPage,76);Row(auxiliaryPage);
+            Rebuild("page");auxiliaryPage=new Grid();Row(auxiliaryPage,76);Row(auxiliaryPage);
             StackPanel title=new StackPanel();
             title.Children.Add(T("Сервис",28,null,true));
             title.Children.Add(T("Резервные копии, проверка и обслуживание ГУ",15,Paint.Muted,false));
@@ -1077,6 +1086,7 @@ namespace RalvaNo.Graphite {
                     content.Children.Add(b);item++;
                 }
             }
+            target=null;
         }
         private void InstallLiveStyles(){
             Resources[typeof(ComboBox)]=(Style)XamlReader.Parse("<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='{x:Type ComboBox}'><Setter Property='Foreground' Value='#F2F4F6'/><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='{x:Type ComboBox}'><Grid><ToggleButton Focusable='False' IsChecked='{Binding IsDropDownOpen,RelativeSource={RelativeSource TemplatedParent},Mode=TwoWay}'><ToggleButton.Template><ControlTemplate TargetType='ToggleButton'><Border Background='#17232B' BorderBrush='#34414D' BorderThickness='1' CornerRadius='7'><ContentPresenter Margin='12,4' VerticalAlignment='Center'/></Border></ControlTemplate></ToggleButton.Template><TextBlock Text='{Binding SelectionBoxItem,RelativeSource={RelativeSource AncestorType=ComboBox}}' Foreground='#F2F4F6'/></ToggleButton><Popup IsOpen='{TemplateBinding IsDropDownOpen}' Placement='Bottom' AllowsTransparency='True' Focusable='False'><Border Background='#17232B' BorderBrush='#327FFF' BorderThickness='1' MinWidth='210' Padding='4'><ScrollViewer MaxHeight='350'><ItemsPresenter/></ScrollViewer></Border></Popup></Grid></ControlTemplate></Setter.Value></Setter><Setter Property='ItemContainerStyle'><Setter.Value><Style TargetType='ComboBoxItem'><Setter Property='Foreground' Value='#F2F4F6'/><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='ComboBoxItem'><Border x:Name='item' Background='#17232B'><ContentPresenter Margin='12,7'/></Border><ControlTemplate.Triggers><Trigger Property='IsHighlighted' Value='True'><Setter TargetName='item' Property='Background' Value='#15396A'/></Trigger></ControlTemplate.Triggers></ControlTemplate></Setter.Value></Setter></Style></Setter.Value></Setter></Style>");
