@@ -30,7 +30,7 @@ class OrbitGauge:FrameworkElement{
   if(Failed){Paint.Arc(d,c,r,-Math.PI/2,Math.PI*1.7,Paint.Brush("#EB6E5A"),stroke);return;}
   // The arc is at least 0.16 of a turn while visible, so Value=5 still draws 0.16·2π. Busy rotates
   // the start by Time·0.55 radians.
-  if(Value>0||Busy){double span=Math.Max(.16,Math.Min(.9999,Value/100))*Math.PI*2,start=-Math.PI/2+(Busy?Time*.55:0);Paint.Arc(d,c,r,start,span,Paint.Orange,stroke);if(Busy)Paint.Arc(d,c,r,start+span*.10,Math.Min(span*.16,.35),Paint.Brush("#B2D2FF"),stroke*.32);}
+  if(Value>0||Busy){double span=Math.Max(.16,Math.Min(.9999,Value/100))*Math.PI*2,start=-Math.PI/2+(Busy?Time*.55:0);Paint.Arc(d,c,r,start,span,Paint.Blue,stroke);if(Busy)Paint.Arc(d,c,r,start+span*.10,Math.Min(span*.16,.35),Paint.Brush("#B2D2FF"),stroke*.32);}
  }
 }
 class StagePath:FrameworkElement{
@@ -45,13 +45,13 @@ class StagePath:FrameworkElement{
  /// </summary>
  protected override void OnRender(DrawingContext d){double x1=44*Scale,x5=ActualWidth-44*Scale,step=(x5-x1)/4,mid=46*Scale,dot=18*Scale;
   // Segment ends stop 3·Scale short of each circle's radius.
-  for(int i=0;i<4;i++){double l=x1+i*step+dot+3*Scale,rr=x1+(i+1)*step-dot-3*Scale;bool done=Complete||i<Active;d.DrawLine(new Pen(Paint.Brush("#5A6878"),1.8*Scale),new Point(l,mid),new Point(rr,mid));if(done){d.PushOpacity(.12);d.DrawLine(new Pen(Paint.Orange,7*Scale),new Point(l,mid),new Point(rr,mid));d.Pop();d.DrawLine(new Pen(Paint.Brush("#68A3FF"),2*Scale),new Point(l,mid),new Point(rr,mid));}
+  for(int i=0;i<4;i++){double l=x1+i*step+dot+3*Scale,rr=x1+(i+1)*step-dot-3*Scale;bool done=Complete||i<Active;d.DrawLine(new Pen(Paint.Brush("#5A6878"),1.8*Scale),new Point(l,mid),new Point(rr,mid));if(done){d.PushOpacity(.12);d.DrawLine(new Pen(Paint.Blue,7*Scale),new Point(l,mid),new Point(rr,mid));d.Pop();d.DrawLine(new Pen(Paint.Brush("#68A3FF"),2*Scale),new Point(l,mid),new Point(rr,mid));}
    // Two dots half a cycle apart run along the segment that leads into the active stage. There is
    // no such segment when Active is 0 or less.
-   if(!Complete&&!Failed&&i==Active-1){for(int p=0;p<2;p++){double u=(Time*.64+p*.5)%1,px=l+(rr-l)*u;for(int glow=4;glow>=1;glow--){d.PushOpacity(.035);d.DrawEllipse(Paint.Orange,null,new Point(px,mid),glow*3*Scale,glow*3*Scale);d.Pop();}d.DrawEllipse(Paint.Orange,null,new Point(px,mid),3.5*Scale,3.5*Scale);d.DrawEllipse(Brushes.White,null,new Point(px,mid),1.5*Scale,1.5*Scale);}}}
+   if(!Complete&&!Failed&&i==Active-1){for(int p=0;p<2;p++){double u=(Time*.64+p*.5)%1,px=l+(rr-l)*u;for(int glow=4;glow>=1;glow--){d.PushOpacity(.035);d.DrawEllipse(Paint.Blue,null,new Point(px,mid),glow*3*Scale,glow*3*Scale);d.Pop();}d.DrawEllipse(Paint.Blue,null,new Point(px,mid),3.5*Scale,3.5*Scale);d.DrawEllipse(Brushes.White,null,new Point(px,mid),1.5*Scale,1.5*Scale);}}}
   // With Active=-1 and Complete false, every stage is drawn pending.
-  for(int i=0;i<5;i++){bool done=Complete||i<Active,current=!Complete&&i==Active;Point c=new Point(x1+i*step,mid);Brush fill=done?Paint.Green:current?Paint.Orange:Paint.Brush("#6C7C8D");if(done||current)for(int glow=3;glow>=1;glow--){d.PushOpacity(.035);d.DrawEllipse(fill,null,c,dot+glow*5*Scale,dot+glow*5*Scale);d.Pop();}d.DrawEllipse(done?Paint.Brush("#153A25"):Paint.Brush("#111A20"),new Pen(fill,1.9*Scale),c,dot,dot);
-   if(done)Paint.Check(d,c,dot*1.25,Paint.Green,2.3*Scale);else if(current){d.DrawEllipse(Brushes.White,null,c,6*Scale,6*Scale);if(!Failed){Paint.Arc(d,c,dot+4*Scale,Time*2.3,Math.PI*1.15,Paint.Orange,1.4*Scale);Paint.Arc(d,c,dot+6*Scale,-Time*.8+.2,.35,Paint.Brush("#A4CCFF"),.8*Scale);}}else{var n=Text((i+1).ToString(),18*Scale,Paint.Muted,false);d.DrawText(n,new Point(c.X-n.Width/2,c.Y-n.Height/2));}
+  for(int i=0;i<5;i++){bool done=Complete||i<Active,current=!Complete&&i==Active;Point c=new Point(x1+i*step,mid);Brush fill=done?Paint.Green:current?Paint.Blue:Paint.Brush("#6C7C8D");if(done||current)for(int glow=3;glow>=1;glow--){d.PushOpacity(.035);d.DrawEllipse(fill,null,c,dot+glow*5*Scale,dot+glow*5*Scale);d.Pop();}d.DrawEllipse(done?Paint.Brush("#153A25"):Paint.Brush("#111A20"),new Pen(fill,1.9*Scale),c,dot,dot);
+   if(done)Paint.Check(d,c,dot*1.25,Paint.Green,2.3*Scale);else if(current){d.DrawEllipse(Brushes.White,null,c,6*Scale,6*Scale);if(!Failed){Paint.Arc(d,c,dot+4*Scale,Time*2.3,Math.PI*1.15,Paint.Blue,1.4*Scale);Paint.Arc(d,c,dot+6*Scale,-Time*.8+.2,.35,Paint.Brush("#A4CCFF"),.8*Scale);}}else{var n=Text((i+1).ToString(),18*Scale,Paint.Muted,false);d.DrawText(n,new Point(c.X-n.Width/2,c.Y-n.Height/2));}
    var t=Text(labels[i],16*Scale,Paint.Ink,current);d.DrawText(t,new Point(c.X-t.Width/2,mid+32*Scale));}}
  static FormattedText Text(string s,double size,Brush b,bool bold){return new FormattedText(s,System.Globalization.CultureInfo.GetCultureInfo("ru-RU"),FlowDirection.LeftToRight,new Typeface(new FontFamily("Segoe UI"),FontStyles.Normal,bold?FontWeights.SemiBold:FontWeights.Normal,FontStretches.Normal),size,b,1);}
 }
@@ -60,7 +60,7 @@ class StatusBadge:FrameworkElement{
  protected override void OnRender(DrawingContext d){double s=Math.Min(ActualHeight,ActualWidth),r=s*.43;Point c=new Point(ActualWidth/2,ActualHeight/2);
   // Any other state, including Status values not tested above, is drawn as a plain muted ring.
   if(State==Status.Success){d.DrawEllipse(Paint.Green,null,c,r,r);Paint.Check(d,c,s*.8,Paint.Brush("#0C3A24"),Math.Max(1.5,s*.07));}
-  else if(State==Status.Active){d.DrawEllipse(null,new Pen(Paint.Brush("#4C5965"),s*.09),c,r,r);Paint.Arc(d,c,r,Time*3.1,Math.PI*1.3,Paint.Orange,s*.09);}
+  else if(State==Status.Active){d.DrawEllipse(null,new Pen(Paint.Brush("#4C5965"),s*.09),c,r,r);Paint.Arc(d,c,r,Time*3.1,Math.PI*1.3,Paint.Blue,s*.09);}
   else if(State==Status.Error){var b=Paint.Brush("#EF6875");d.DrawEllipse(b,null,c,r,r);var p=new Pen(Paint.Brush("#35141C"),Math.Max(1.5,s*.08)){StartLineCap=PenLineCap.Round,EndLineCap=PenLineCap.Round};double o=s*.17;d.DrawLine(p,new Point(c.X-o,c.Y-o),new Point(c.X+o,c.Y+o));d.DrawLine(p,new Point(c.X+o,c.Y-o),new Point(c.X-o,c.Y+o));}
   else d.DrawEllipse(null,new Pen(State==Status.Error?Paint.Brush("#F08070"):Paint.Muted,1.5),c,r,r);
  }

@@ -1,10 +1,7 @@
 namespace RalvaNo.Graphite;
 using System; using System.Windows; using System.Windows.Media;
 static class Paint{
- /// <summary>
- /// The field named Orange holds a blue colour value; the name does not describe the colour.
- /// </summary>
- public static readonly Brush Ink=Brush("#F2F4F6"),Muted=Brush("#B4C1CE"),Orange=Brush("#2D7FFF"),Green=Brush("#46F184"),Line=Brush("#2B3740");
+ public static readonly Brush Ink=Brush("#F2F4F6"),Muted=Brush("#B4C1CE"),Blue=Brush("#2D7FFF"),Green=Brush("#46F184"),Line=Brush("#2B3740");
  public static SolidColorBrush Brush(string h){var b=(SolidColorBrush)new BrushConverter().ConvertFromString(h);b.Freeze();return b;}
  public static LinearGradientBrush Gradient(string a,string b,double angle=90){var g=new LinearGradientBrush((Color)ColorConverter.ConvertFromString(a),(Color)ColorConverter.ConvertFromString(b),angle);g.Freeze();return g;}
  public static System.Windows.Media.Effects.DropShadowEffect Glow(Color color,double blur,double opacity){return new System.Windows.Media.Effects.DropShadowEffect{Color=color,BlurRadius=blur,Opacity=opacity,ShadowDepth=0};}

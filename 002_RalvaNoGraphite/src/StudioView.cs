@@ -483,7 +483,7 @@ namespace RalvaNo.Graphite {
         private void MarkNavigation(string name){
             foreach(KeyValuePair<string,Button> pair in navButtons){
                 pair.Value.Background=pair.Key==name?(Brush)Paint.Gradient("#0D3677","#081D43",0):Brushes.Transparent;
-                pair.Value.BorderBrush=pair.Key==name?Paint.Orange:Brushes.Transparent;
+                pair.Value.BorderBrush=pair.Key==name?Paint.Blue:Brushes.Transparent;
                 pair.Value.BorderThickness=new Thickness(1);
             }
         }
@@ -668,7 +668,7 @@ namespace RalvaNo.Graphite {
             // before rebuilding the rows.
             Sc(delegate(double s){badge.Width=badge.Height=34*s;});journalBadges.Add(badge);Put(row,badge,0,1);
             StackPanel details=new StackPanel();
-            details.Children.Add(T(item.Title,16,item.State==Status.Active?Paint.Orange:Paint.Ink,item.State==Status.Active));
+            details.Children.Add(T(item.Title,16,item.State==Status.Active?Paint.Blue:Paint.Ink,item.State==Status.Active));
             if(!string.IsNullOrEmpty(item.Detail)){TextBlock d=T(item.Detail,14,Paint.Muted,false);Inset(d,0,5,0,0);details.Children.Add(d);}ErrorReport(details,item);Put(row,details,0,2);
             if(full)row.ToolTip=item.Category;
             return row;
@@ -1077,7 +1077,7 @@ namespace RalvaNo.Graphite {
                     b.Tag="service-tile";if(!liveButtons.ContainsKey(action))liveButtons[action]=new List<Button>();if(!liveButtons[action].Contains(b))liveButtons[action].Add(b);
                     b.HorizontalContentAlignment=HorizontalAlignment.Stretch;Inset(b,0,0,8,8);
                     Grid grid=new Grid();Col(grid,46,false);Col(grid,1,true);Col(grid,22,false);
-                    grid.Children.Add(Icon(IconData.Paths.ContainsKey(icons[item])?icons[item]:"toolbox",25,action=="partial-cleanup"?Paint.Brush("#E87882"):Paint.Orange));
+                    grid.Children.Add(Icon(IconData.Paths.ContainsKey(icons[item])?icons[item]:"toolbox",25,action=="partial-cleanup"?Paint.Brush("#E87882"):Paint.Blue));
                     StackPanel labelPanel=new StackPanel{VerticalAlignment=VerticalAlignment.Center};
                     labelPanel.Children.Add(T(labels[item],18,null,true));TextBlock sub=T(subs[item],14,Paint.Muted,false);Inset(sub,0,3,0,0);labelPanel.Children.Add(sub);
                     Put(grid,labelPanel,0,1);Put(grid,Icon("chevron_right",16,Paint.Muted),0,2);
