@@ -20,7 +20,7 @@ internal class SingleFile
     /// Makes a PowerShell single-quoted literal. Embedded quotes are doubled, so O'Brien becomes
     /// 'O''Brien'.
     /// </summary>
-    private static string Q(string value) { return "'" + value.Replace("'", "''") + "'"; }
+    private static string Quote(string value) { return "'" + value.Replace("'", "''") + "'"; }
     [STAThread]
     private static int Main(string[] args)
     {
@@ -28,7 +28,7 @@ internal class SingleFile
         {
             if (args.Length == 3 && args[0] == "--apply-update")
             {
-                string target = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
+                string source = Path.GetFullPath(Assembly.GetExecutingAssembly().Location);
                 string destination = Path.GetFullPath(args[1]);
                 int pid; if (!int.TryParse(args[2], out pid)) throw new Exception("Некорректный PID обновления");
                 if (!string.Equals(Path.GetFileName(destination), "RalvaNo.exe", StringComparison.OrdinalIgnoreCase)) throw new Exception("Некорректный путь обновления");
@@ -38,7 +38,7 @@ internal class SingleFile
                 string prepared = destination + ".new";
                 // Copies the running executable beside the destination first, so the final swap
                 // happens within one folder.
-                File.Copy(target, prepared, true);
+                File.Copy(source, prepared, true);
                 if (File.Exists(destination)) File.Replace(prepared, destination, null);
                 else File.Move(prepared, destination);
                 ProcessStartInfo start = new ProcessStartInfo(destination);
@@ -134,10 +134,10 @@ internal class SingleFile
                         ps.Runspace = r;
                         // $PSScriptRoot is empty for script text added by AddScript, so the root
                         // is replaced with the quoted clientRoot.
-                        string script = File.ReadAllText(Path.Combine(clientRoot, "Installer.ps1")).Replace("$root=$PSScriptRoot", "$root=" + Q(clientRoot));
+                        string script = File.ReadAllText(Path.Combine(clientRoot, "Installer.ps1")).Replace("$root=$PSScriptRoot", "$root=" + Quote(clientRoot));
                         // Sets the bundled interpreter path just before the XAML is parsed. This
                         // only works if the script contains that exact text.
-                        script = script.Replace("[xml]$xaml=", "$config.python=" + Q(python) + "\n[xml]$xaml=");
+                        script = script.Replace("[xml]$xaml=", "$config.python=" + Quote(python) + "\n[xml]$xaml=");
                         ps.AddScript(script);
                         if (testMode) ps.AddParameter("SelfTest", true);
                         Collection<PSObject> ui = ps.Invoke();

@@ -902,8 +902,8 @@ namespace RalvaNo.Graphite {
             Check(installed==1 && events.Count(x=>x.Category=="Установка"&&x.State==Status.Success)==1,"Single operation installed additional modules");
             // The clock is stopped, so only these explicit Advance calls move time; two seconds
             // while paused must change neither progress nor motion.
-            StartInstallation(-1);Advance(.3);Pause();double frozen=overallValue,clock=motion;Advance(2);
-            Check(Math.Abs(overallValue-frozen)<.001&&Math.Abs(motion-clock)<.001,"Pause changed progress");Pause();
+            StartInstallation(-1);Advance(.3);Pause();double frozen=overallValue,frozenMotion=motion;Advance(2);
+            Check(Math.Abs(overallValue-frozen)<.001&&Math.Abs(motion-frozenMotion)<.001,"Pause changed progress");Pause();
             running=false;SetPreview();ToggleOperations();StudioWindow.Pump();StudioWindow.Pump();
             Check(collapsed && operationPanel.ActualHeight<100*scale,"Collapse failed");
             ToggleOperations();StudioWindow.Pump();StudioWindow.Pump();Check(!collapsed&&backup.IsChecked==false,"Expansion changed options");
@@ -1100,7 +1100,7 @@ namespace RalvaNo.Graphite {
             private bool journalDirty;
             private string lastAction="",lastVin="";
             private double overall,downloadTotal,downloadDone,sampleTime,sampleBytes,speed;
-            private string sampleFile="",displayTotal="";
+            private string sampleTask="",displayTotal="";
             private int anonymous;
             public FrameworkElement Content{get{return view;}}
             public event Action<string> ActionRequested;
@@ -1180,7 +1180,7 @@ namespace RalvaNo.Graphite {
                 return "≈ "+(total/3600)+" ч"+((total%3600)/60>0?" "+((total%3600)/60)+" мин":"");
             }
             private void Reset(){
-                displayTotal="";overall=downloadTotal=downloadDone=speed=0;sampleFile="";sampleTime=clock.Elapsed.TotalSeconds;sampleBytes=0;
+                displayTotal="";overall=downloadTotal=downloadDone=speed=0;sampleTask="";sampleTime=clock.Elapsed.TotalSeconds;sampleBytes=0;
                 rows.Clear();view.events.Clear();journalDirty=true;view.phase=Phase.Prepare;
                 view.fileText.Text="Подготовка";view.fileSize.Text="—";view.filePercent.Text="0%";view.fileLine.Value=0;view.timeText.Text="Уточняется";view.totalText.Text="Получаем каталог…";
             }
@@ -1289,7 +1289,7 @@ namespace RalvaNo.Graphite {
                         // Speed is sampled per task. A new task restarts the sample and sets speed
                         // to 0, so bytes from the previous file are never counted against the new
                         // one.
-                        if(task!=sampleFile){sampleFile=task;sampleTime=now;sampleBytes=received;speed=0;}
+                        if(task!=sampleTask){sampleTask=task;sampleTime=now;sampleBytes=received;speed=0;}
                         else if(now-sampleTime>=.4){double current=Math.Max(0,(received-sampleBytes)/(now-sampleTime));speed=speed==0?current:speed*.65+current*.35;sampleTime=now;sampleBytes=received;}
                     }
                 }else if(data.Contains("file_progress")){
