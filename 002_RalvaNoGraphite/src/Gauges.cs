@@ -61,7 +61,7 @@ class StatusBadge:FrameworkElement{
   // Any other state, including Status values not tested above, is drawn as a plain muted ring.
   if(State==Status.Success){d.DrawEllipse(Paint.Green,null,c,r,r);Paint.Check(d,c,s*.8,Paint.Brush("#0C3A24"),Math.Max(1.5,s*.07));}
   else if(State==Status.Active){d.DrawEllipse(null,new Pen(Paint.Brush("#4C5965"),s*.09),c,r,r);Paint.Arc(d,c,r,Time*3.1,Math.PI*1.3,Paint.Blue,s*.09);}
-  else if(State==Status.Error){var b=Paint.Brush("#EF6875");d.DrawEllipse(b,null,c,r,r);var p=new Pen(Paint.Brush("#35141C"),Math.Max(1.5,s*.08)){StartLineCap=PenLineCap.Round,EndLineCap=PenLineCap.Round};double o=s*.17;d.DrawLine(p,new Point(c.X-o,c.Y-o),new Point(c.X+o,c.Y+o));d.DrawLine(p,new Point(c.X+o,c.Y-o),new Point(c.X-o,c.Y+o));}
+  else if(State==Status.Error){d.DrawEllipse(Paint.Brush("#EF6875"),null,c,r,r);var p=new Pen(Paint.Brush("#35141C"),Math.Max(1.5,s*.08)){StartLineCap=PenLineCap.Round,EndLineCap=PenLineCap.Round};double o=s*.17;d.DrawLine(p,new Point(c.X-o,c.Y-o),new Point(c.X+o,c.Y+o));d.DrawLine(p,new Point(c.X+o,c.Y-o),new Point(c.X-o,c.Y+o));}
   else d.DrawEllipse(null,new Pen(State==Status.Error?Paint.Brush("#F08070"):Paint.Muted,1.5),c,r,r);
  }
 }

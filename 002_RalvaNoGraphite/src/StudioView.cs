@@ -312,7 +312,7 @@ namespace RalvaNo.Graphite {
             StackPanel st=new StackPanel{Orientation=Orientation.Horizontal};
             Ellipse dot=new Ellipse{Fill=Paint.Green,VerticalAlignment=VerticalAlignment.Center};Sc(delegate(double s){dot.Width=dot.Height=14*s;});st.Children.Add(dot);
             TextBlock status=T("Подключен",17);Inset(status,12,0,0,0);st.Children.Add(status);Put(v,st,5,0);
-            Put(v,T("VIN: TESTVIN0000000001",15),6,0);
+            Put(v,T("VIN: "+Vin,15),6,0);
             vehiclePanel=Panel(v,18);vehiclePanel.ToolTip=liveMode?"Автомобиль определяется рабочим контроллером ADB":"Автомобиль демонстрационный";
             Put(g,vehiclePanel,1,0);
         }
@@ -529,7 +529,7 @@ namespace RalvaNo.Graphite {
                 }
                 if(licenseElapsed>2.5){
                     licenseActive=true;FinishActive("Система");
-                    phase=Phase.Ready;Add("Система","Лицензия получена","Для VIN TESTVIN0000000001",Status.Success);UpdateState();
+                    phase=Phase.Ready;Add("Система","Лицензия получена","Для VIN "+Vin,Status.Success);UpdateState();
                 }
             }
             if(running && !paused){
@@ -595,7 +595,7 @@ namespace RalvaNo.Graphite {
             // The total volume depends on the target: the full bundle, module 5's size, or a
             // shared size for the other modules.
             preview=false;selected=module;phase=Phase.Prepare;phaseElapsed=0;overallValue=0;fileValue=0;downloadMb=0;totalMb=module<0?3338.24:module==5?95.2:230.7;installed=0;activeFile="Подготовка окружения";fileMeasure="—";running=true;paused=false;
-            events.Clear();Add("Система","Подключение к автомобилю (ADB)","Устройство успешно определено",Status.Success);Add("Система","Лицензия получена","Для VIN TESTVIN0000000001",Status.Success);Add("Система","Подготовка установщика","Проверка окружения",Status.Active);
+            events.Clear();Add("Система","Подключение к автомобилю (ADB)","Устройство успешно определено",Status.Success);Add("Система","Лицензия получена","Для VIN "+Vin,Status.Success);Add("Система","Подготовка установщика","Проверка окружения",Status.Active);
             if(module<0&&backup.IsChecked==true)Add("Система","Создание резервной копии","Только демонстрация, данные ГУ не читаются",Status.Active);
             UpdateState();
         }
@@ -717,7 +717,7 @@ namespace RalvaNo.Graphite {
             toastShell.Visibility=Visibility.Collapsed;
             preview=true;licenseActive=true;requestSent=true;phase=Phase.Download;running=false;paused=false;selected=-1;
             overallValue=38;fileValue=64;downloadMb=1269.76;totalMb=3338.24;activeFile="DsvLauncher.apk";fileMeasure="147,6 МБ из 230,7 МБ";
-            events.Clear();Add("Система","Подключение к автомобилю (ADB)","Устройство успешно определено",Status.Success);Add("Система","Лицензия получена","Для VIN TESTVIN0000000001",Status.Success);Add("Проверка","Совместимость проверена","Toyota Camry 80 (SWX102 / 1324)",Status.Success);Add("Загрузка","Список файлов получен","В комплекте 7 файлов (3,26 ГБ)",Status.Success);Add("Загрузка","Загрузка: DsvLauncher.apk",fileMeasure+" (64%)",Status.Active);
+            events.Clear();Add("Система","Подключение к автомобилю (ADB)","Устройство успешно определено",Status.Success);Add("Система","Лицензия получена","Для VIN "+Vin,Status.Success);Add("Проверка","Совместимость проверена","Toyota Camry 80 (SWX102 / 1324)",Status.Success);Add("Загрузка","Список файлов получен","В комплекте 7 файлов (3,26 ГБ)",Status.Success);Add("Загрузка","Загрузка: DsvLauncher.apk",fileMeasure+" (64%)",Status.Active);
             motion=1.7;UpdateState();timeText.Text="≈4 мин";speedText.Text="8,6 МБ/с";gauge.Busy=true;overallLine.Snap();fileLine.Snap();
         }
         private void BuildLogPage(){
@@ -999,10 +999,9 @@ namespace RalvaNo.Graphite {
                     else if(action==1)OwnerWindow.WindowState=OwnerWindow.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized;
                     else OwnerWindow.Close();
                 };
-                EventHandler restoreLabel=null;
                 // The maximize glyph, tooltip and automation name follow the window state, so they
                 // are also correct after a double-click or a system maximize.
-                if(i==1&&OwnerWindow!=null){restoreLabel=delegate{bool max=OwnerWindow.WindowState==WindowState.Maximized;glyph.Text=max?"\uE923":"\uE922";b.ToolTip=max?"Восстановить размер":"Развернуть";AutomationProperties.SetName(b,max?"Восстановить размер":"Развернуть");};OwnerWindow.StateChanged+=restoreLabel;}
+                if(i==1&&OwnerWindow!=null)OwnerWindow.StateChanged+=delegate{bool max=OwnerWindow.WindowState==WindowState.Maximized;glyph.Text=max?"\uE923":"\uE922";b.ToolTip=max?"Восстановить размер":"Развернуть";AutomationProperties.SetName(b,max?"Восстановить размер":"Развернуть");};
                 Put(h,b,0,i+3);
             }
             h.MouseLeftButtonDown+=delegate(object s,MouseButtonEventArgs e){
