@@ -11,7 +11,7 @@ public class LauncherTests : IDisposable
     private static readonly string Base = AppContext.BaseDirectory;
     private static readonly string Root = Path.GetFullPath(Path.Combine(Base, "..", "..", "..", "..", ".."));
     private static readonly string Configuration = new DirectoryInfo(Base).Parent.Name;
-    private static readonly string Exe = Path.Combine(Root, "001_part", "bin", Configuration, "net48", "RalvaNo.exe");
+    private static readonly string Exe = Path.Combine(Root, "RalvaNo", "bin", Configuration, "net48", "RalvaNo.exe");
     private readonly string temp = Directory.CreateTempSubdirectory("ralvano-").FullName;
 
     public void Dispose() { Directory.Delete(temp, true); }
@@ -107,7 +107,7 @@ public class LauncherTests : IDisposable
     [Fact]
     public void GraphiteHoldsImagesLargeEnoughForItsCrops()
     {
-        Assembly graphite = Assembly.LoadFile(Path.Combine(Root, "002_RalvaNoGraphite", "bin", Configuration, "net48", "RalvaNo.Graphite.exe"));
+        Assembly graphite = Assembly.LoadFile(Path.Combine(Root, "RalvaNo.Graphite", "bin", Configuration, "net48", "RalvaNo.Graphite.exe"));
         Assert.NotNull(graphite.GetManifestResourceStream("Studio.Vehicle"));
         // The demo header crops Int32Rect(185,155,1800,380) from Studio.Logo, and live mode crops the
         // same placeholder, bundled as logo.png, up to y 946.
